@@ -1,0 +1,150 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.IO.Pipes;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+
+namespace SolreRen
+{
+    public static partial class Engine
+    {
+        public static async Task<AssistantResult> InstallAssistant(Release release, string mainDirectory, bool desktop, Action<ProgressInfo> report, CancellationToken token, string localSource, bool integrate)
+        {
+            ValidateAssistant(release); var component = release.assistant;
+            if (component == null) throw new IOException("此版本未提供音澈电音助手。");
+            string root = ValidateDirectory(mainDirectory, true);
+            if (ReadReceipt(root).version != release.version) throw new IOException("请先完成音澈主软件安装，再安装电音助手。");
+            string directory = AssistantDirectory(root); string parent = Path.GetDirectoryName(directory);
+            NoLinks(parent); Directory.CreateDirectory(parent); string lockPath = AssistantSidecar(directory, "lock"); NoLinks(lockPath);
+            using (var queue = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+                {
+                // The lock file is held with FileShare.None for the whole install, so a second
+                // installer on the same assistant folder fails to open it. Recovery of an
+                // interrupted swap runs only after that, so two processes never replay the same
+                // journal.
+                Action<long> count = null; EnsureClosed(directory); RecoverAssistantInstall(root);
+                CheckAssistantTree(directory);
+                AssistantReceipt old = null; if (Directory.Exists(directory) && Directory.EnumerateFileSystemEntries(directory).Any()) old = ReadAssistantReceipt(directory);
+                // Only a strictly newer installed version blocks the install; an equal version
+                // falls through to the reuse check or a repair.
+                if (old != null && new Version(old.version) > new Version(component.version))
+                    throw new IOException("已安装电音助手版本更新，不允许降级覆盖。");
+                string cache = AssistantSidecar(directory, "download"); OwnedDirectory(cache, directory);
+                var adapter = AssistantAdapter(component);
+                ComponentIndex index = await ReadIndex(adapter, cache, localSource, token).ConfigureAwait(false);
+                ValidateAssistantIndex(component, index);
+                List<ComponentFile> desired = index.packages.SelectMany(p => p.files).OrderBy(p => p.path, StringComparer.Ordinal).ToList();
+                // Reuse needs three matches: the same version, the same file list identity and the
+                // files on disk, so a damaged install at the same version is reinstalled instead
+                // of skipped.
+                if (old != null && old.version == component.version && AssistantFilesIdentity(old.files) == AssistantFilesIdentity(desired) &&
+                    MatchesAssistantFiles(directory, desired, token))
+                {
+                    string warning = null;
+                    if (integrate)
+                    {
+                        // On reuse only the shortcuts and receipt are rewritten; a failure here
+                        // becomes a warning because the components themselves were already
+                        // verified.
+                        try { old.shortcuts = CreateAssistantShortcuts(directory, desktop);
+                            File.WriteAllText(SafeChild(directory, AssistantReceiptName), Json(old), new UTF8Encoding(false)); }
+                        catch (Exception ex) { warning = "电音助手组件已校验，快捷方式登记未完成：" + ex.Message; }
+                    }
+                    report(new ProgressInfo(100, "电音助手已安装", "全部组件已校验，无需重复下载。"));
+                    return new AssistantResult { directory = directory, executable = SafeChild(directory, component.launch), reused = true, warning = warning };
+                }
+                // Files in the folder that the old receipt does not list belong to the user; they
+                // are copied into the new tree, and an incoming file with the same path stops the
+                // install.
+                List<ComponentFile> unknown = AssistantUnknownFiles(directory, old);
+                var incoming = new HashSet<string>(desired.Select(p => p.path), StringComparer.OrdinalIgnoreCase);
+                if (unknown.Any(p => incoming.Contains(p.path)))
+                    throw new IOException("新电音组件会覆盖用户自有文件，已停止；请保留原目录并联系支持。");
+                // Space covers the new tree, a copy of the user's files, the downloads when no
+                // local source is given, and a fixed 256 MiB margin; checked makes an overflowing
+                // sum throw instead of wrapping.
+                long required = checked(component.installedBytes + unknown.Sum(p => p.bytes) + (localSource == null ? component.downloadBytes : 0) + 268435456);
+                EnsureSpace(directory, required);
+                report(new ProgressInfo(0, "准备安装音澈电音助手", "主软件已完成；电音助手独立安装，可单独重试。") { downloadBytes = localSource == null ? component.downloadBytes : 0, requiredSpaceBytes = required });
+                long complete = 0;
+                foreach (Package package in component.packages)
+                {
+                    // The progress callback is built once and reused for every package; after each
+                    // package the declared size is added to complete as well.
+                    if (localSource == null) { await Download(package, SafeChild(cache, package.name), count = count ?? ((long n) => Interlocked.Add(ref complete, n)), token).ConfigureAwait(false); }
+                    else { string source = SafeChild(localSource, package.name); if (!File.Exists(source) || new FileInfo(source).Length != package.bytes || !Same(HashChecked(source, token), package.sha256)) throw new IOException("本地电音助手资源校验失败。"); }
+                    complete += package.bytes;
+                }
+                // The stage sits next to the target in the same parent, so the later
+                // Directory.Move is a rename on one volume.
+                string stage = Path.Combine(parent, ".fenbenex-assistant-stage-" + Guid.NewGuid().ToString("N"));
+                OwnedDirectory(stage, directory); string backup = null, journal = AssistantSidecar(directory, "pending") + ".json";
+                bool moved = false, committed = false;
+                try
+                {
+                    Action<long> degExtract = null; var claims = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var extracted = new List<string>();
+                    long written = 0;
+                    foreach (Package package in component.packages) extracted.AddRange(Extract(SafeChild(localSource ?? cache, package.name), stage, package, claims, degExtract = degExtract ?? ((long n) => Interlocked.Add(ref written, n)), token));
+                    // The extracted set must equal the indexed set exactly, ignoring case, and
+                    // every staged file must match its hash before the existing folder is touched.
+                    if (!new HashSet<string>(extracted, StringComparer.OrdinalIgnoreCase).SetEquals(incoming) || !MatchesAssistantFiles(stage, desired, token))
+                        throw new IOException("电音助手文件与校验索引不一致，原安装未改动。");
+                    foreach (ComponentFile file in unknown) { string to = SafeChild(stage, file.path); Directory.CreateDirectory(IOPath(Path.GetDirectoryName(to))); File.Copy(IOPath(SafeChild(directory, file.path)), IOPath(to), false); }
+                    // The user's files are listed again after copying; if they changed meanwhile
+                    // the staged copy may be stale, so the install stops.
+                    if (!MatchesAssistantFiles(stage, unknown, token) || AssistantFilesIdentity(AssistantUnknownFiles(directory, old)) != AssistantFilesIdentity(unknown))
+                        throw new IOException("电音助手用户文件在安装期间变化，请退出电音助手后重试。");
+                    var receipt = new AssistantReceipt { version = component.version, installPath = directory, launch = component.launch, files = desired, shortcuts = old == null ? new List<string>() : old.shortcuts };
+                    File.WriteAllText(SafeChild(stage, AssistantReceiptName), Json(receipt), new UTF8Encoding(false));
+                    // The checks run again just before the swap because the assistant may have
+                    // been started, or the tree changed, during download and extraction.
+                    token.ThrowIfCancellationRequested(); EnsureClosed(directory); CheckAssistantTree(directory);
+                    if (Directory.Exists(directory))
+                    {
+                        if (old == null && Directory.EnumerateFileSystemEntries(directory).Any()) throw new IOException("电音助手安装目录已变化，请重试。");
+                        // Without a receipt only an empty folder is removed; non-recursive Delete
+                        // throws if something appeared in between.
+                        if (old == null) Directory.Delete(directory, false);
+                    }
+                    if (Directory.Exists(directory)) backup = directory + ".previous-" + Guid.NewGuid().ToString("N");
+                    // The journal is written before any move, so recovery can find the stage and
+                    // backup if the process dies between the two renames.
+                    WriteAssistantJournal(journal, new AssistantJournal { target = directory, stage = stage, backup = backup, version = component.version });
+                    // From here on the finally block keeps the stage, because it may already be,
+                    // or be about to become, the live folder that recovery relies on.
+                    committed = true;
+                    if (backup != null) Directory.Move(directory, backup);
+                    try { Directory.Move(stage, directory); moved = true; }
+                    catch { if (backup != null && !Directory.Exists(directory)) Directory.Move(backup, directory); throw; }
+                    string warning = null;
+                    try
+                    { File.Delete(SafeChild(directory, ".fenbenex-owner")); if (integrate) receipt.shortcuts = CreateAssistantShortcuts(directory, desktop); File.WriteAllText(SafeChild(directory, AssistantReceiptName), Json(receipt), new UTF8Encoding(false)); }
+                    catch (Exception ex) { warning = "电音助手已安装，快捷方式登记未完成：" + ex.Message; }
+                    File.Delete(journal); committed = false;
+                    report(new ProgressInfo(100, "音澈电音助手安装完成", "请先在音澈主软件中登录并确认会员与服务商。"));
+                    return new AssistantResult { directory = directory, executable = SafeChild(directory, component.launch), backup = backup, warning = warning };
+                }
+                finally
+                {
+                    // Removal errors are swallowed so cleanup never hides the original exception.
+                    if (!committed && Directory.Exists(stage)) try { RemoveOwned(stage, directory); } catch { }
+                    // The download cache is removed only after a successful swap, so a failed
+                    // attempt can reuse packages already downloaded.
+                    if (moved && localSource == null) try { RemoveOwned(cache, directory); } catch { }
+                }
+            }
+        }
+    }
+}
