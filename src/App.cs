@@ -545,7 +545,7 @@ namespace SolreRen
                     pendingBase = installed;
                 }
                 else installed = pendingBase;
-                if (music) await System.Threading.Tasks.Task.Run(() => Engine.InstallMusic(release, target, Progress, cancellation.Token, localSource));
+                if (music) await System.Threading.Tasks.Task.Run(() => Engine.InstallAIAsync(release, target, Progress, cancellation.Token, localSource));
                 AssistantResult assistantResult = null;
                 if (assistant) assistantResult = await System.Threading.Tasks.Task.Run(() => Engine.InstallAssistant(release, target, desktop, Progress, cancellation.Token, localSource, true));
                 result = installed;
@@ -639,7 +639,7 @@ namespace SolreRen
                 }
                 // --components implies the music add-on, mirroring the component-only window mode.
                 if (Array.IndexOf(args, "--with-ai") >= 0 || Array.IndexOf(args, "--components") >= 0)
-                    await Engine.InstallMusic(release, directory, p => { }, System.Threading.CancellationToken.None, localSource);
+                    await Engine.InstallAIAsync(release, directory, p => { }, System.Threading.CancellationToken.None, localSource);
                 AssistantResult assistantResult = null;
                 if (Array.IndexOf(args, "--with-assistant") >= 0 || Array.IndexOf(args, "--assistant-only") >= 0)
                     assistantResult = await Engine.InstallAssistant(release, directory, false, p => { }, System.Threading.CancellationToken.None,

@@ -80,6 +80,7 @@ namespace SolreRen
                         ComponentFile previous;
                         return !oldFiles.TryGetValue(f.path, out previous) || !Same(previous.sha256, f.sha256);
                     }).ToList();
+                    foreach (var component in newIndex.packages) component.changed = component.files.Any(patchRelevant.Contains);
                     // Paths in the old index or the old receipt that the new index drops are
                     // removed, apart from excluded paths; Distinct merges the two lists
                     // case-insensitively.
@@ -132,7 +133,7 @@ namespace SolreRen
                     progress.requiredSpaceBytes = workingBytes;
                     report(progress);
                     archive = SafeChild(cache, download.name);
-                    await Download(download, archive, read => report(new ProgressInfo(5 + 60 * read / download.bytes, "正在下载更新", "已下载 " + Text(read) + "，共 " + Text(download.bytes))), token).ConfigureAwait(false);
+                    await Download(download, archive, read => report(new ProgressInfo(5 + 60 * read / download.bytes, "正在下载更新", "已下载 " + Size(read) + "，共 " + Size(download.bytes))), token).ConfigureAwait(false);
                     patchDir = PatchDirectory(target);
                     OwnedDirectory(patchDir, target);
                     stage = SafeChild(patchDir, "stage"); backup = SafeChild(patchDir, "backup");
@@ -150,7 +151,7 @@ namespace SolreRen
                             // Stops extraction once the written bytes exceed the declared unpacked
                             // size, so a package cannot fill the disk past what was reserved.
                             if (written > download.unpackedBytes) throw new IOException("安装空间不足或更新包解压后过大。");
-                            report(new ProgressInfo(65 + 10d * written / download.unpackedBytes, "正在解压变化文件", "写入 " + Text(written) + "，共计 " + Text(download.unpackedBytes)));
+                            report(new ProgressInfo(65 + 10d * written / download.unpackedBytes, "正在解压变化文件", "写入 " + Size(written) + "，共计 " + Size(download.unpackedBytes)));
                         }, token);
                         // The extracted names must be exactly the changed paths (with .ycdelta
                         // when delta is used); an extra or missing entry fails before anything in
@@ -228,5 +229,121 @@ namespace SolreRen
             }
             return null;
         }
+
+        public const string ChannelName = ".fenbenex-channel.json";
+
+        static ChannelDescriptor ReadInstalledChannel(string target)
+        {
+            var path = SafeChild(target, ChannelName);
+            return File.Exists(IOPath(path)) ? Parse<ChannelDescriptor>(File.ReadAllText(IOPath(path), Encoding.UTF8)) : null;
+        }
+
+        // A patch never removes the receipt, the uninstaller, the channel file or the AI music
+        // component, which have their own owners.
+        static bool PatchExcludedPath(string path)
+        {
+            var relative = path.Replace('\\', '/');
+            return Same(relative, ReceiptName) || Same(relative, "卸载音澈.exe") || Same(relative, ChannelName) || relative.StartsWith(MusicPrefix, StringComparison.OrdinalIgnoreCase);
+        }
+
+        static bool DeltaBaseMatches(string target, ComponentFile previous, CancellationToken token)
+        {
+            if (previous == null) return false;
+            var path = SafeChild(target, previous.path);
+            return File.Exists(IOPath(path)) && new FileInfo(IOPath(path)).Length == previous.bytes && Same(HashChecked(path, token), previous.sha256);
+        }
+
+        // A .ycdelta file is "YCD1", then records to the end: 'C' int64 offset, int64 length copies
+        // from the old file; 'I' int32 length and that many bytes inserts them. The caller checks
+        // the hash of the result.
+        static void ApplyDelta(string deltaFile, string target, string stage, ComponentFile previous, ComponentFile file, CancellationToken token)
+        {
+            var output = SafeChild(stage, file.path);
+            Directory.CreateDirectory(IOPath(Path.GetDirectoryName(output)));
+            using (var delta = new BinaryReader(File.OpenRead(IOPath(deltaFile))))
+            using (var old = File.OpenRead(IOPath(SafeChild(target, previous.path))))
+            using (var result = new FileStream(IOPath(output), FileMode.Create, FileAccess.Write))
+            {
+                if (Encoding.ASCII.GetString(delta.ReadBytes(4)) != "YCD1") throw new IOException("差量补丁格式无效：" + file.path);
+                var buffer = new byte[262144];
+                while (delta.BaseStream.Position < delta.BaseStream.Length)
+                {
+                    token.ThrowIfCancellationRequested();
+                    var kind = delta.ReadByte();
+                    if (kind == 'C')
+                    {
+                        long offset = delta.ReadInt64(), length = delta.ReadInt64();
+                        if (offset < 0 || length < 0 || offset > old.Length || length > old.Length - offset) throw new IOException("差量补丁超出原文件范围：" + file.path);
+                        old.Position = offset;
+                        while (length > 0)
+                        {
+                            var read = old.Read(buffer, 0, (int)Math.Min(buffer.Length, length));
+                            result.Write(buffer, 0, read); length -= read;
+                        }
+                    }
+                    else if (kind == 'I')
+                    {
+                        var length = delta.ReadInt32();
+                        var data = delta.ReadBytes(Math.Max(0, length));
+                        if (length < 0 || data.Length != length) throw new IOException("差量补丁数据不完整：" + file.path);
+                        result.Write(data, 0, data.Length);
+                    }
+                    else throw new IOException("差量补丁格式无效：" + file.path);
+                }
+            }
+        }
+
+        // The working folder sits beside target, named from the lower-cased path as the silent
+        // update names its download folder.
+        internal static string PatchDirectory(string target)
+        {
+            var full = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar);
+            return Path.Combine(Path.GetDirectoryName(full), ".fenbenex-patch-" + TextHash(full.ToLowerInvariant()).Substring(0, 12));
+        }
+
+        // Written whole to a temporary file and then moved, so a crash leaves the old or the new text.
+        static void WriteWhole(string path, string text)
+        {
+            var temporary = path + ".tmp";
+            File.WriteAllText(IOPath(temporary), text, new UTF8Encoding(false));
+            if (File.Exists(IOPath(path))) File.Replace(IOPath(temporary), IOPath(path), null); else File.Move(IOPath(temporary), IOPath(path));
+        }
+
+        static void SaveJournal(string patchDir, PatchJournal journal) { WriteWhole(SafeChild(patchDir, "journal.json"), Json(journal)); }
+
+        // Undoes the operations in reverse: an installed file goes back to stage, then the
+        // original comes back from backup.
+        static void RollbackPatch(string patchDir, PatchJournal journal)
+        {
+            string stage = SafeChild(patchDir, "stage"), backup = SafeChild(patchDir, "backup");
+            foreach (var operation in Enumerable.Reverse(journal.operations))
+            {
+                string path = SafeChild(journal.target, operation.path), next = SafeChild(stage, operation.path), saved = SafeChild(backup, operation.path);
+                if (operation.install && File.Exists(IOPath(path)) && !File.Exists(IOPath(next))) { Directory.CreateDirectory(IOPath(Path.GetDirectoryName(next))); File.Move(IOPath(path), IOPath(next)); }
+                if (operation.original && File.Exists(IOPath(saved)) && !File.Exists(IOPath(path))) { Directory.CreateDirectory(IOPath(Path.GetDirectoryName(path))); File.Move(IOPath(saved), IOPath(path)); }
+            }
+        }
+
+        static string ArchivePatch(string patchDir, string target)
+        {
+            var kept = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar) + ".previous-" + DateTime.Now.ToString("yyyyMMddHHmmss");
+            Directory.Move(IOPath(SafeChild(patchDir, "backup")), IOPath(kept));
+            RemoveOwned(patchDir, target);
+            return kept;
+        }
+
+        // A journal still applying is rolled back, a committed one archived; any other working
+        // folder is removed.
+        internal static void RecoverPendingPatch(string directory)
+        {
+            var patchDir = PatchDirectory(directory); var file = Path.Combine(patchDir, "journal.json");
+            if (!Directory.Exists(patchDir)) return;
+            var journal = File.Exists(file) ? Parse<PatchJournal>(File.ReadAllText(file, Encoding.UTF8)) : null;
+            if (journal != null && journal.state == "committed") { ArchivePatch(patchDir, directory); return; }
+            if (journal != null && journal.state == "applying") RollbackPatch(patchDir, journal);
+            RemoveOwned(patchDir, directory);
+        }
+
+        public static bool HasPendingPatch(string directory) { return File.Exists(Path.Combine(PatchDirectory(directory), "journal.json")); }
     }
 }

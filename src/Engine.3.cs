@@ -124,9 +124,46 @@ namespace SolreRen
             // is downloaded.
             if (release.updates == null || !release.updates.Any(p => p.fromVersion == receipt.version)) throw new IOException("No compatible transactional patch is available; manual repair is required.");
             string stage = Path.Combine(Path.GetDirectoryName(directoryPath), ".fenbenex-download-" + TextHash(directoryPath.ToLowerInvariant()).Substring(0, 12)); OwnedDirectory(stage, directoryPath);
-            InstallResult result = await TryPatch(release, directoryPath, stage, false, false, null, report, token).ConfigureAwait(false);
+            InstallResult result = await UpdateAsync(release, directoryPath, stage, false, null, report, token).ConfigureAwait(false);
             if (result == null || !result.patched) throw new IOException("Silent update did not produce a transactional patch.");
             return result;
+        }
+
+        public const string MusicPrefix = "resources/app/vendor/ace-drums/";
+
+        // A release without aiMusic passes, so that the caller's own message is shown.
+        static void ValidateMusic(Release release)
+        {
+            if (release.aiMusic == null) return;
+            ValidateRelease(release.aiMusic);
+            if (!release.aiMusic.launch.Replace('\\', '/').StartsWith(MusicPrefix, StringComparison.Ordinal)) throw new IOException("AI 配乐组件清单无效。");
+        }
+
+        static string MusicFingerprint(Release music, string version)
+        {
+            return TextHash(version + "\n" + string.Join("\n", music.packages.Select(p => p.name + ":" + p.sha256)) + "\n" + music.launchSha256);
+        }
+
+        // Any text is answered, never thrown at: the window passes whatever the location box holds.
+        public static bool CanReuseMusic(Release release, string directory)
+        {
+            try
+            {
+                Release music = release.aiMusic; if (music == null) return false;
+                string meta = SafeChild(directory, MusicPrefix + ".fenbenex-ai.json"); if (!File.Exists(meta)) return false;
+                MusicReceipt receipt = Parse<MusicReceipt>(File.ReadAllText(meta, Encoding.UTF8));
+                return receipt != null && receipt.fingerprint == MusicFingerprint(music, music.version) && receipt.files != null && receipt.files.All(p => File.Exists(SafeChild(directory, p)));
+            }
+            catch (Exception) { return false; }
+        }
+
+        // A full install that moved the component under its backup gets it back.
+        public static void RestoreMusicAfterFullInstall(InstallResult result)
+        {
+            if (result == null || result.backup == null || result.directory == null) return;
+            string saved = SafeChild(result.backup, MusicPrefix.TrimEnd('/')), app = SafeChild(result.directory, MusicPrefix.TrimEnd('/'));
+            if (!Directory.Exists(saved) || Directory.Exists(app)) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(app)); Directory.Move(saved, app);
         }
     }
 }

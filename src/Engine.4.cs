@@ -146,5 +146,97 @@ namespace SolreRen
                 }
             }
         }
+
+        public const string AssistantReceiptName = ".fenbenex-assistant.json";
+
+        // The assistant's own folder sits beside the main install, in its parent folder.
+        public static string AssistantDirectory(string root)
+        {
+            string main = ValidateDirectory(root, false), parent = Path.GetDirectoryName(main);
+            return Path.Combine(parent, "音澈电音助手");
+        }
+
+        static string AssistantSidecar(string directory, string kind) { return directory + "." + kind; }
+
+        // Defaults of a receipt made in code don't count: schema and product must stand in the file.
+        static AssistantReceipt ReadAssistantReceipt(string directory)
+        {
+            string path = SafeChild(directory, AssistantReceiptName); if (!File.Exists(path)) throw new IOException("未找到电音助手安装记录。");
+            string text = File.ReadAllText(path, Encoding.UTF8); var raw = Parse<Dictionary<string, object>>(text); AssistantReceipt receipt = Parse<AssistantReceipt>(text); object schema, product; Version version;
+            if (raw == null || !raw.TryGetValue("schema", out schema) || !Equals(schema, 1) || !raw.TryGetValue("product", out product) || !Equals(product, "FenbeNexAssistant") || !Version.TryParse(receipt.version, out version) || receipt.files == null)
+                throw new IOException("电音助手安装记录无效。");
+            return receipt;
+        }
+
+        static void ValidateAssistant(Release release)
+        {
+            var component = release.assistant; Version version;
+            if (component != null && (!Version.TryParse(component.version, out version) || string.IsNullOrWhiteSpace(component.launch) || !ValidHash(component.launchSha256) || component.packages == null || component.packages.Count == 0 || !component.packages.All(ValidPackage) || !ValidPackage(component.fileIndex)))
+                throw new IOException("电音助手组件清单无效。");
+        }
+
+        static Release AssistantAdapter(AssistantRelease component)
+        {
+            return new Release { schema = component.schema, product = "FenbeNex", version = component.version, launch = component.launch, launchSha256 = component.launchSha256, downloadBytes = component.downloadBytes, installedBytes = component.installedBytes, packages = component.packages, fileIndex = component.fileIndex };
+        }
+
+        static void ValidateAssistantIndex(AssistantRelease component, ComponentIndex index)
+        {
+            if (!IndexMatches(index, component.version, component.packages) || !index.packages.SelectMany(p => p.files).Any(f => f.path == component.launch && Same(f.sha256, component.launchSha256)))
+                throw new IOException("电音助手校验索引与版本不一致。");
+        }
+
+        static string AssistantFilesIdentity(List<ComponentFile> files)
+        {
+            return string.Join("\n", (files ?? new List<ComponentFile>()).Select(f => f.path.Replace('\\', '/') + "|" + f.sha256 + "|" + f.bytes).OrderBy(p => p, StringComparer.Ordinal));
+        }
+
+        static bool MatchesAssistantFiles(string directory, List<ComponentFile> files, CancellationToken token)
+        {
+            return files.All(file =>
+            {
+                string path = SafeChild(directory, file.path);
+                return File.Exists(IOPath(path)) && new FileInfo(IOPath(path)).Length == file.bytes && Same(HashChecked(path, token), file.sha256);
+            });
+        }
+
+        // The files in the folder that the old receipt does not list belong to the user.
+        static List<ComponentFile> AssistantUnknownFiles(string directory, AssistantReceipt old)
+        {
+            var unknown = new List<ComponentFile>(); if (!Directory.Exists(directory)) return unknown;
+            var known = new HashSet<string>((old == null || old.files == null ? new List<ComponentFile>() : old.files).Select(f => f.path.Replace('\\', '/')), StringComparer.OrdinalIgnoreCase) { AssistantReceiptName };
+            string root = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar);
+            foreach (string file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+            {
+                string path = file.Substring(root.Length + 1).Replace('\\', '/');
+                if (!known.Contains(path)) unknown.Add(new ComponentFile { path = path, sha256 = Hash(file), bytes = new FileInfo(file).Length });
+            }
+            return unknown;
+        }
+
+        static void CheckAssistantTree(string directory)
+        {
+            if (!Directory.Exists(directory)) return; NoLinks(directory);
+            foreach (string entry in Directory.EnumerateFileSystemEntries(directory, "*", SearchOption.AllDirectories))
+                if ((File.GetAttributes(entry) & FileAttributes.ReparsePoint) != 0) throw new IOException("电音助手目录包含链接，已停止：" + entry);
+        }
+
+        static List<string> CreateAssistantShortcuts(string directory, bool desktop)
+        {
+            return PublishShortcuts("音澈电音助手", SafeChild(directory, ReadAssistantReceipt(directory).launch), desktop);
+        }
+
+        static void WriteAssistantJournal(string path, AssistantJournal journal) { WriteWhole(path, Json(journal)); }
+
+        // A swap cut short is finished (stage to target) or undone (backup back), then the journal goes.
+        static void RecoverAssistantInstall(string root)
+        {
+            string path = AssistantSidecar(AssistantDirectory(root), "pending") + ".json"; if (!File.Exists(path)) return;
+            AssistantJournal journal = Parse<AssistantJournal>(File.ReadAllText(path, Encoding.UTF8));
+            if (!Directory.Exists(journal.target) && Directory.Exists(journal.stage)) { Directory.Move(journal.stage, journal.target); File.Delete(SafeChild(journal.target, ".fenbenex-owner")); }
+            else if (!Directory.Exists(journal.target) && journal.backup != null && Directory.Exists(journal.backup)) Directory.Move(journal.backup, journal.target);
+            if (Directory.Exists(journal.stage)) RemoveOwned(journal.stage, journal.target);
+            File.Delete(path);
+        }
     }
 }

@@ -12,7 +12,7 @@ using System.Threading;
 namespace SolreRen
 {
     public class ComponentFile { public string path; public string sha256; public long bytes; }
-    public class IndexedComponent { public string name; public string sha256; public List<ComponentFile> files; }
+    public class IndexedComponent { public string name; public string sha256; public List<ComponentFile> files; public bool changed; }
     public class ComponentIndex { public int schema; public string version; public List<IndexedComponent> packages; }
     public class PatchOperation { public string path; public string sha256; public bool original; public bool install; }
     public class PatchJournal { public string product; public string target; public string state; public List<PatchOperation> operations; }
@@ -132,7 +132,7 @@ namespace SolreRen
                         ownsDirectory = Acquire(directory);
                         if (!ownsDirectory) throw new IOException("This installation is already updating.");
                         Release release = Engine.LoadRelease(o.manifest, CancellationToken.None, o.manifestHash, o.version).GetAwaiter().GetResult();
-                        InstallResult result = Engine.InstallSilentUpdate(release, o.target, delegate { }, CancellationToken.None).GetAwaiter().GetResult();
+                        InstallResult result = Engine.SilentUpdateAsync(release, o.target, delegate { }, CancellationToken.None).GetAwaiter().GetResult();
                         installed = true; string warning = null;
                         // A failed restart only sets a warning; the update itself has already
                         // succeeded and the exit code stays 0.
