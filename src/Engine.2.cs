@@ -334,7 +334,7 @@ namespace SolreRen
 
         // A journal still applying is rolled back, a committed one archived; any other working
         // folder is removed.
-        internal static void RecoverPendingPatch(string directory)
+        static void RecoverPendingPatch(string directory)
         {
             var patchDir = PatchDirectory(directory); var file = Path.Combine(patchDir, "journal.json");
             if (!Directory.Exists(patchDir)) return;

@@ -90,7 +90,7 @@ namespace SolreRen.Tests
         }
 
         [Fact]
-        public async Task JournalLeftApplyingIsRolledBack()
+        public async Task JournalLeftApplyingIsRolledBackBeforeTheUpdate()
         {
             await InstallBase();
             // What a crash halfway through the swap leaves: the original moved to backup and the new
@@ -103,10 +103,10 @@ namespace SolreRen.Tests
                 new PatchOperation { path = "lib/old.dll", original = true, install = false }, new PatchOperation { path = "FenbeNex.exe", original = true, install = true } } };
             File.WriteAllText(Path.Combine(patchDir, "journal.json"), Engine.Json(journal));
             Assert.True(Engine.HasPendingPatch(directory));
-            Engine.RecoverPendingPatch(directory);
-            Assert.Equal("exe v1", File.ReadAllText(Path.Combine(directory, "FenbeNex.exe")));
-            Assert.Equal("old library", File.ReadAllText(Path.Combine(directory, "lib", "old.dll")));
-            Assert.False(Directory.Exists(patchDir)); Assert.False(Engine.HasPendingPatch(directory));
+            // The update rolls the journal back to version 1, then patches from there.
+            var result = await Update(Next(false));
+            AssertVersion2(result);
+            Assert.Equal("exe v1", File.ReadAllText(Path.Combine(result.backup, "FenbeNex.exe")));
         }
 
         [Fact]
