@@ -48,6 +48,8 @@ namespace SolreRen.Tests
                 Assert.Equal(directory, result.directory); Assert.Equal(Path.Combine(directory, "FenbeNex.exe"), result.executable);
                 Assert.Equal(0, result.reusedPackages); Assert.Null(result.backup); Assert.False(result.patched);
                 Assert.False(Directory.Exists(Path.Combine(directory, "Setup", "Downloads")));
+                Assert.Empty(Engine.ReadReceipt(directory).shortcuts);
+                using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.NotEqual(directory, key?.GetValue("InstallLocation"));
             }
             Assert.Single(fixture.Served("/r/core.zip")); Assert.Single(fixture.Served("/r/models.zip"));
         }
