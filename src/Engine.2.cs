@@ -248,9 +248,7 @@ namespace SolreRen
 
         static bool DeltaBaseMatches(string target, ComponentFile previous, CancellationToken token)
         {
-            if (previous == null) return false;
-            var path = SafeChild(target, previous.path);
-            return File.Exists(IOPath(path)) && new FileInfo(IOPath(path)).Length == previous.bytes && Same(HashChecked(path, token), previous.sha256);
+            return previous != null && MatchesAssistantFiles(target, new List<ComponentFile> { previous }, token);
         }
 
         // A .ycdelta file is "YCD1", then records to the end: 'C' int64 offset, int64 length copies
