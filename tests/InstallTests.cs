@@ -120,6 +120,9 @@ namespace SolreRen.Tests
             foreach (string link in receipt.shortcuts) Assert.Contains("URL=file:///", File.ReadAllText(link));
             using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey))
                 Assert.Equal("\"" + Path.Combine(directory, "卸载音澈.exe") + "\" --uninstall \"" + directory + "\"", key.GetValue("UninstallString"));
+            // A repair with the shortcut box unchecked keeps the shortcuts that the receipt lists.
+            await Install(release, directory, Path.Combine(fixture.Root, "r"), integrate: true);
+            Assert.Equal(receipt.shortcuts, Engine.ReadReceipt(directory).shortcuts);
             string mine = Path.Combine(directory, "projects", "song.fbx"); Directory.CreateDirectory(Path.GetDirectoryName(mine)); File.WriteAllText(mine, "my song");
             Engine.Uninstall(directory);
             Assert.Equal(new[] { mine }, Directory.GetFiles(directory, "*", SearchOption.AllDirectories));
