@@ -247,9 +247,9 @@ namespace SolreRen
             {
                 Receipt receipt = Engine.ReadReceipt(directory);
                 // A patch applies only when its fromVersion equals the installed receipt's
-                // version; an unreadable receipt or invalid path simply means no patch, and full
-                // sizes are shown.
-                patch = release.updates == null ? null : System.Linq.Enumerable.FirstOrDefault(release.updates, p => p.fromVersion == receipt.version);
+                // version and no local release is used; an unreadable receipt or invalid path
+                // simply means no patch, and full sizes are shown.
+                patch = release.updates == null || localSource != null ? null : System.Linq.Enumerable.FirstOrDefault(release.updates, p => p.fromVersion == receipt.version);
             }
             catch (IOException)
             {
@@ -259,13 +259,13 @@ namespace SolreRen
             }
             Package selectedBase = patch == null ? null : (patch.delta ?? patch.package);
             // Component-only modes download nothing for the base app; with a patch, the delta is
-            // preferred over the full patch package.
+            // preferred over the full patch package. A local release downloads nothing.
             long baseDownload = componentOnly || assistantOnly ? 0 : selectedBase == null ? release.downloadBytes : selectedBase.bytes;
             long musicDownload = music && release.aiMusic != null && !bundledReady ? release.aiMusic.downloadBytes : 0;
             bool assistant = Find<CheckBox>("AssistantCheck").IsChecked == true && release.assistant != null;
             long assistantDownload = assistant ? release.assistant.downloadBytes : 0;
             long assistantInstalled = assistant ? release.assistant.installedBytes : 0;
-            long download = baseDownload + musicDownload + assistantDownload;
+            long download = localSource == null ? baseDownload + musicDownload + assistantDownload : 0;
             long installed = (componentOnly || assistantOnly ? 0 : release.installedBytes)
                 + (music && release.aiMusic != null ? release.aiMusic.installedBytes : 0)
                 + assistantInstalled;

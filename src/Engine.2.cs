@@ -216,7 +216,7 @@ namespace SolreRen
                         // From here on the update stands; failures only add warnings and never
                         // undo it.
                         string warning = null; var finalBackup = backup; try { finalBackup = ArchivePatch(patchDir, target); } catch { warning = "更新已完成，旧文件备份保留在：" + backup; }
-                        if (integrate) { try { Register(target, release); } catch (Exception ex) { warning = "更新已完成，版本登记未完成：" + ex.Message; } }
+                        if (integrate) { try { Register(target, release); } catch (Exception ex) { warning = (warning == null ? "更新已完成，" : warning + "；") + "版本登记未完成：" + ex.Message; } }
                         // A warning from an earlier step is kept and the cache note is appended
                         // after it.
                         try { RemoveOwned(cache, target); } catch { warning = (warning ?? "") + " 下载缓存已保留。"; }
