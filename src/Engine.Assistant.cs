@@ -28,13 +28,13 @@ namespace SolreRen
             if (ReadReceipt(root).version != release.version) throw new IOException("请先完成音澈主软件安装，再安装电音助手。");
             string directory = AssistantDirectory(root); string parent = Path.GetDirectoryName(directory);
             NoLinks(parent); Directory.CreateDirectory(parent); string lockPath = AssistantSidecar(directory, "lock"); NoLinks(lockPath);
-            using (var queue = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            using (var lockFile = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                 {
                 // The lock file is held with FileShare.None for the whole install, so a second
                 // installer on the same assistant folder fails to open it. Recovery of an
                 // interrupted swap runs only after that, so two processes never replay the same
                 // journal.
-                Action<long> count = null; EnsureClosed(directory); RecoverAssistantInstall(root);
+                Action<long> countDownloaded = null; EnsureClosed(directory); RecoverAssistantInstall(root);
                 CheckAssistantTree(directory);
                 AssistantReceipt old = null; if (Directory.Exists(directory) && Directory.EnumerateFileSystemEntries(directory).Any()) old = ReadAssistantReceipt(directory);
                 // Only a strictly newer installed version blocks the install; an equal version
@@ -50,7 +50,7 @@ namespace SolreRen
                 // files on disk, so a damaged install at the same version is reinstalled instead
                 // of skipped.
                 if (old != null && old.version == component.version && AssistantFilesIdentity(old.files) == AssistantFilesIdentity(desired) &&
-                    MatchesAssistantFiles(directory, desired, token))
+                    MatchesFiles(directory, desired, token))
                 {
                     string warning = null;
                     if (integrate)
@@ -83,7 +83,7 @@ namespace SolreRen
                 {
                     // The progress callback is built once and reused for every package; after each
                     // package the declared size is added to complete as well.
-                    if (localSource == null) { await Download(package, SafeChild(cache, package.name), count = count ?? ((long n) => Interlocked.Add(ref complete, n)), token).ConfigureAwait(false); }
+                    if (localSource == null) { await Download(package, SafeChild(cache, package.name), countDownloaded = countDownloaded ?? ((long n) => Interlocked.Add(ref complete, n)), token).ConfigureAwait(false); }
                     else { string source = SafeChild(localSource, package.name); if (!File.Exists(source) || new FileInfo(source).Length != package.bytes || !Same(HashChecked(source, token), package.sha256)) throw new IOException("本地电音助手资源校验失败。"); }
                     complete += package.bytes;
                 }
@@ -94,17 +94,17 @@ namespace SolreRen
                 bool moved = false, committed = false;
                 try
                 {
-                    Action<long> degExtract = null; var claims = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var extracted = new List<string>();
+                    Action<long> countWritten = null; var claims = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var extracted = new List<string>();
                     long written = 0;
-                    foreach (Package package in component.packages) extracted.AddRange(Extract(SafeChild(localSource ?? cache, package.name), stage, package, claims, degExtract = degExtract ?? ((long n) => Interlocked.Add(ref written, n)), token));
+                    foreach (Package package in component.packages) extracted.AddRange(Extract(SafeChild(localSource ?? cache, package.name), stage, package, claims, countWritten = countWritten ?? ((long n) => Interlocked.Add(ref written, n)), token));
                     // The extracted set must equal the indexed set exactly, ignoring case, and
                     // every staged file must match its hash before the existing folder is touched.
-                    if (!new HashSet<string>(extracted, StringComparer.OrdinalIgnoreCase).SetEquals(incoming) || !MatchesAssistantFiles(stage, desired, token))
+                    if (!new HashSet<string>(extracted, StringComparer.OrdinalIgnoreCase).SetEquals(incoming) || !MatchesFiles(stage, desired, token))
                         throw new IOException("电音助手文件与校验索引不一致，原安装未改动。");
                     foreach (ComponentFile file in unknown) { string to = SafeChild(stage, file.path); Directory.CreateDirectory(IOPath(Path.GetDirectoryName(to))); File.Copy(IOPath(SafeChild(directory, file.path)), IOPath(to), false); }
                     // The user's files are listed again after copying; if they changed meanwhile
                     // the staged copy may be stale, so the install stops.
-                    if (!MatchesAssistantFiles(stage, unknown, token) || AssistantFilesIdentity(AssistantUnknownFiles(directory, old)) != AssistantFilesIdentity(unknown))
+                    if (!MatchesFiles(stage, unknown, token) || AssistantFilesIdentity(AssistantUnknownFiles(directory, old)) != AssistantFilesIdentity(unknown))
                         throw new IOException("电音助手用户文件在安装期间变化，请退出电音助手后重试。");
                     var receipt = new AssistantReceipt { version = component.version, installPath = directory, launch = component.launch, files = desired, shortcuts = old == null ? new List<string>() : old.shortcuts };
                     File.WriteAllText(SafeChild(stage, AssistantReceiptName), Json(receipt), new UTF8Encoding(false));
@@ -191,7 +191,7 @@ namespace SolreRen
             return string.Join("\n", (files ?? new List<ComponentFile>()).Select(f => f.path.Replace('\\', '/') + "|" + f.sha256 + "|" + f.bytes).OrderBy(p => p, StringComparer.Ordinal));
         }
 
-        static bool MatchesAssistantFiles(string directory, List<ComponentFile> files, CancellationToken token)
+        static bool MatchesFiles(string directory, List<ComponentFile> files, CancellationToken token)
         {
             return files.All(file =>
             {

@@ -26,7 +26,7 @@ namespace SolreRen
             string baseDir, stage, backup, patchDir, archive;
             ComponentIndex oldIndex, newIndex;
             List<ComponentFile> brandFiles, patchRelevant;
-            List<string> newSignedRemovalNames;
+            List<string> removedPaths;
             ComponentFile launch;
             bool useDelta;
             ProgressInfo progress;
@@ -84,7 +84,7 @@ namespace SolreRen
                     // Paths in the old index or the old receipt that the new index drops are
                     // removed, apart from excluded paths; Distinct merges the two lists
                     // case-insensitively.
-                    newSignedRemovalNames = oldFiles.Keys.Concat(owned).Distinct(StringComparer.OrdinalIgnoreCase).Where(p => !newFiles.ContainsKey(p) && !PatchExcludedPath(p)).ToList();
+                    removedPaths = oldFiles.Keys.Concat(owned).Distinct(StringComparer.OrdinalIgnoreCase).Where(p => !newFiles.ContainsKey(p) && !PatchExcludedPath(p)).ToList();
                     // The changed set must agree with the full package's entry count and unpacked
                     // size, or the patch does not describe this version pair.
                     if (patchRelevant.Count != patch.package.entries || patchRelevant.Sum(f => f.bytes) != patch.package.unpackedBytes)
@@ -176,7 +176,7 @@ namespace SolreRen
                         {
                             foreach (var relativePath in extracted) File.Delete(IOPath(SafeChild(deltaDir, relativePath)));
                         }
-                        foreach (var relativePath in patchRelevant.Select(f => f.path).Concat(newSignedRemovalNames)) {
+                        foreach (var relativePath in patchRelevant.Select(f => f.path).Concat(removedPaths)) {
                             var destination = SafeChild(target, relativePath);
                             // A folder at a destination would make the move fail halfway through,
                             // so this is rejected while the journal is still only prepared.
@@ -222,7 +222,7 @@ namespace SolreRen
                         try { RemoveOwned(cache, target); } catch { warning = (warning ?? "") + " 下载缓存已保留。"; }
                         report(new ProgressInfo(100, "更新完成", "未变化的模型与运行环境保持原位"));
                         var reused = newIndex.packages.Count(package => !package.changed);
-                        return new InstallResult { directory = target, executable = SafeChild(target, release.launch), backup = finalBackup, warning = warning, requiredDownloadBytes = download.bytes, patched = true, changedFiles = patchRelevant.Count + newSignedRemovalNames.Count, reusedPackages = reused };
+                        return new InstallResult { directory = target, executable = SafeChild(target, release.launch), backup = finalBackup, warning = warning, requiredDownloadBytes = download.bytes, patched = true, changedFiles = patchRelevant.Count + removedPaths.Count, reusedPackages = reused };
                     }
                     catch { if (!committed && journal.state == "applying") { RollbackPatch(patchDir, journal); journal.state = "rolledback"; SaveJournal(patchDir, journal); } if (!committed) RemoveOwned(patchDir, target); throw; }
                 }
@@ -248,7 +248,7 @@ namespace SolreRen
 
         static bool DeltaBaseMatches(string target, ComponentFile previous, CancellationToken token)
         {
-            return previous != null && MatchesAssistantFiles(target, new List<ComponentFile> { previous }, token);
+            return previous != null && MatchesFiles(target, new List<ComponentFile> { previous }, token);
         }
 
         // A .ycdelta file is "YCD1", then records to the end: 'C' int64 offset, int64 length copies
