@@ -75,7 +75,7 @@ namespace SolreRen
                         return 1;
                     }
                     App app = new App();
-                    app.manifest = Option(args, "--manifest") ?? "https://downloads.example/releases/latest/latest.json";
+                    app.manifest = Option(args, "--manifest") ?? Engine.DefaultManifest;
                     app.uninstallTarget = Option(args, "--uninstall-worker");
                     app.updateMode = Array.IndexOf(args, "--update") >= 0;
                     app.restartAfter = Array.IndexOf(args, "--restart") >= 0;
@@ -227,7 +227,7 @@ namespace SolreRen
                     // A non-empty folder that is not an existing install gets a 音澈 subfolder, so
                     // installing never mixes with unrelated files.
                     if (Directory.GetFileSystemEntries(selected).Length > 0 &&
-                        !File.Exists(Path.Combine(selected, ".fenbenex-install.json")))
+                        !File.Exists(Path.Combine(selected, Engine.ReceiptName)))
                         selected = Path.Combine(selected, "音澈");
                     // A drive root such as "D:" or "D:\" is under 4 characters after trimming, so
                     // it also gets a subfolder.
@@ -312,7 +312,7 @@ namespace SolreRen
             Find<CheckBox>("AssistantCheck").IsChecked = release.assistant != null && !componentOnly;
             // Music is pre-checked in component mode, on a fresh (non-update) install into a
             // folder without a receipt, or when an existing model can be reused.
-            Find<CheckBox>("MusicCheck").IsChecked = componentOnly || (!updateMode && !File.Exists(Path.Combine(Find<TextBox>("LocationBox").Text, ".fenbenex-install.json"))) || Engine.CanReuseMusic(release, Find<TextBox>("LocationBox").Text);
+            Find<CheckBox>("MusicCheck").IsChecked = componentOnly || (!updateMode && !File.Exists(Path.Combine(Find<TextBox>("LocationBox").Text, Engine.ReceiptName))) || Engine.CanReuseMusic(release, Find<TextBox>("LocationBox").Text);
             if (release.aiMusic != null)
                 Find<TextBlock>("MusicSize").Text = "额外下载 " + Engine.Size(release.aiMusic.downloadBytes) +
                     " · 安装占用 " + Engine.Size(release.aiMusic.installedBytes);
@@ -351,7 +351,7 @@ namespace SolreRen
             busy = true;
             Primary.IsEnabled = false;
             cancellation = new System.Threading.CancellationTokenSource();
-            Status.Text = manifest == "https://downloads.example/releases/latest/latest.json" && localSource == null ? "正在获取最新稳定版本…" : "正在连接下载服务器…";
+            Status.Text = manifest == Engine.DefaultManifest && localSource == null ? "正在获取最新稳定版本…" : "正在连接下载服务器…";
             try
             {
                 release = localSource == null ? await Engine.LoadRelease(manifest, cancellation.Token, manifestHash, expectedVersion) : await System.Threading.Tasks.Task.Run(() => Engine.LoadLocalRelease(localSource));
@@ -622,7 +622,7 @@ namespace SolreRen
                 string localSource = Option(args, "--local-release");
                 release = localSource != null
                     ? Engine.LoadLocalRelease(localSource)
-                    : await Engine.LoadRelease(Option(args, "--manifest") ?? "https://downloads.example/releases/latest/latest.json", System.Threading.CancellationToken.None, Option(args, "--manifest-sha256"), Option(args, "--expected-version"));
+                    : await Engine.LoadRelease(Option(args, "--manifest") ?? Engine.DefaultManifest, System.Threading.CancellationToken.None, Option(args, "--manifest-sha256"), Option(args, "--expected-version"));
                 InstallResult result;
                 if (Array.IndexOf(args, "--components") >= 0 || Array.IndexOf(args, "--assistant-only") >= 0)
                 {

@@ -42,8 +42,7 @@ namespace SolreRen
                 if (old != null && new Version(old.version) > new Version(component.version))
                     throw new IOException("已安装电音助手版本更新，不允许降级覆盖。");
                 string cache = AssistantSidecar(directory, "download"); OwnedDirectory(cache, directory);
-                var adapter = AssistantAdapter(component);
-                ComponentIndex index = await ReadIndex(adapter, cache, localSource, token).ConfigureAwait(false);
+                ComponentIndex index = await ReadIndex(AssistantAdapter(component), cache, localSource, token).ConfigureAwait(false);
                 ValidateAssistantIndex(component, index);
                 List<ComponentFile> desired = index.packages.SelectMany(p => p.files).OrderBy(p => p.path, StringComparer.Ordinal).ToList();
                 // Reuse needs three matches: the same version, the same file list identity and the

@@ -59,7 +59,7 @@ namespace SolreRen
             // The component is only added to an install whose receipt version equals the release
             // version; an older install must be updated first.
             Receipt receipt = ReadReceipt(root); if (receipt.version != release.version) throw new IOException("请先更新音澈，再补装此版本的 AI 配乐组件。");
-            string app = SafeChild(root, MusicPrefix.TrimEnd('/')), metaPath = SafeChild(root, "resources/app/vendor/ace-drums/.fenbenex-ai.json");
+            string app = SafeChild(root, MusicPrefix.TrimEnd('/'));
             string fingerprint = MusicFingerprint(music, music.version);
             if (CanReuseMusic(release, root)) { report(new ProgressInfo(100, "AI 配乐已安装", "组件版本一致，无需重复下载。")); return; }
             // The download stage sits beside the install and is named from the first 12 hash
@@ -79,7 +79,7 @@ namespace SolreRen
                 else if (!File.Exists(SafeChild(localSource, p.name)) || !Same(Hash(SafeChild(localSource, p.name)), p.sha256)) throw new IOException("本地 AI 配乐资源校验失败。");
                 complete += p.bytes;
             }
-            string buildRoot = ".fenbenex-ai-stage-" + Guid.NewGuid().ToString("N"), incoming = Path.Combine(parent, buildRoot); OwnedDirectory(incoming, root); string previous = null; bool promoted = false;
+            string incoming = Path.Combine(parent, ".fenbenex-ai-stage-" + Guid.NewGuid().ToString("N")); OwnedDirectory(incoming, root); string previous = null; bool promoted = false;
             try
             {
                 HashSet<string> wrote = new HashSet<string>(StringComparer.OrdinalIgnoreCase); List<string> installed = new List<string>();
@@ -93,7 +93,7 @@ namespace SolreRen
                 // Any extracted path outside the component prefix, or a launch file with the wrong
                 // hash, aborts before the live component is touched.
                 if (installed.Any(p => !p.Replace('\\', '/').StartsWith(MusicPrefix, StringComparison.Ordinal)) || !Same(Hash(SafeChild(incoming, music.launch)), music.launchSha256)) throw new IOException("AI 组件文件范围或校验无效，未改动原组件。");
-                string incomingApp = SafeChild(incoming, MusicPrefix.TrimEnd('/')); File.WriteAllText(SafeChild(incoming, "resources/app/vendor/ace-drums/.fenbenex-ai.json"), Json(new MusicReceipt { fingerprint = fingerprint, version = release.version, files = installed }));
+                string incomingApp = SafeChild(incoming, MusicPrefix.TrimEnd('/')); File.WriteAllText(SafeChild(incoming, MusicPrefix + ".fenbenex-ai.json"), Json(new MusicReceipt { fingerprint = fingerprint, version = release.version, files = installed }));
                 // The app is checked again right before the swap, since it may have been started
                 // during the download.
                 token.ThrowIfCancellationRequested(); EnsureClosed(root); Directory.CreateDirectory(Path.GetDirectoryName(app));
