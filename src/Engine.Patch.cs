@@ -20,31 +20,20 @@ namespace SolreRen
     {
         public async static Task<InstallResult> UpdateAsync(Release release, string target, string cache, bool integrate, string localSource, Action<ProgressInfo> report, CancellationToken token)
         {
-            ChannelDescriptor channel;
-            PatchRelease patch;
-            Release baseline;
-            string baseDir, stage, backup, patchDir, archive;
-            ComponentIndex oldIndex, newIndex;
-            List<ComponentFile> brandFiles, patchRelevant;
-            List<string> removedPaths;
-            ComponentFile launch;
-            bool useDelta;
-            ProgressInfo progress;
-            baseline = null;
             // Takes the patch path only for an installed copy with a receipt, no local source and
             // a release that lists updates; every other case returns null so the caller can use
             // another route.
             if (localSource == null && release.updates != null && File.Exists(SafeChild(target, ReceiptName)))
             {
                 var receipt = ReadReceipt(target);
-                channel = ReadInstalledChannel(target);
+                ChannelDescriptor channel = ReadInstalledChannel(target);
                 // The receipt version must equal a patch's fromVersion exactly (ordinal); with no
                 // matching patch nothing is changed and null is returned.
-                patch = release.updates.FirstOrDefault(u => String.Equals(u.fromVersion, receipt.version, StringComparison.Ordinal));
+                PatchRelease patch = release.updates.FirstOrDefault(u => String.Equals(u.fromVersion, receipt.version, StringComparison.Ordinal));
                 if (patch != null)
                 {
                     report(new ProgressInfo(1, "正在准备更新", "读取版本差异，未变化的模型保持原位"));
-                    baseline = await LoadRelease(patch.manifestUrl, token, patch.manifestSha256, patch.fromVersion).ConfigureAwait(false);
+                    Release baseline = await LoadRelease(patch.manifestUrl, token, patch.manifestSha256, patch.fromVersion).ConfigureAwait(false);
                     // A file index carried by the patch replaces the baseline's own, so the
                     // baseline is validated again after the swap.
                     if (patch.fileIndex != null)
@@ -53,10 +42,10 @@ namespace SolreRen
                         ValidateRelease(baseline);
                     }
                     if (baseline.fileIndex == null) throw new IOException("旧版本缺少更新索引，无法应用补丁。");
-                    baseDir = SafeChild(cache, "baseline");
+                    string baseDir = SafeChild(cache, "baseline");
                     Directory.CreateDirectory(baseDir);
-                    oldIndex = await ReadIndex(baseline, baseDir, null, token).ConfigureAwait(false);
-                    newIndex = await ReadIndex(release, cache, null, token).ConfigureAwait(false);
+                    ComponentIndex oldIndex = await ReadIndex(baseline, baseDir, null, token).ConfigureAwait(false);
+                    ComponentIndex newIndex = await ReadIndex(release, cache, null, token).ConfigureAwait(false);
                     var oldFiles = IndexFiles(oldIndex);
                     var newFiles = IndexFiles(newIndex);
                     var owned = new HashSet<string>(receipt.files.Select(p => p.Replace('\\', '/')), StringComparer.OrdinalIgnoreCase);
@@ -65,7 +54,7 @@ namespace SolreRen
                     // Files listed in the old index but absent from the receipt are treated as
                     // brand files; they are never in the receipt, so they must already sit on disk
                     // byte for byte as the old index says.
-                    brandFiles = oldFiles.Values.Where(f => !owned.Contains(f.path)).ToList();
+                    List<ComponentFile> brandFiles = oldFiles.Values.Where(f => !owned.Contains(f.path)).ToList();
                     // Caps the brand set at 64 files and 536870912 bytes (512 MiB); a larger set
                     // means the receipt is too incomplete to patch from.
                     if (brandFiles.Count > 64 || brandFiles.Sum(f => f.bytes) > 536870912) throw new IOException("旧版本安装记录不完整，请先修复安装。");
@@ -75,7 +64,7 @@ namespace SolreRen
                         if (!File.Exists(IOPath(path)) || new FileInfo(IOPath(path)).Length != file.bytes || !Same(HashChecked(path, token), file.sha256))
                             throw new IOException("旧安装的品牌文件缺失或不匹配，请先修复安装：" + file.path);
                     }
-                    patchRelevant = newFiles.Values.Where(f =>
+                    List<ComponentFile> patchRelevant = newFiles.Values.Where(f =>
                     {
                         ComponentFile previous;
                         return !oldFiles.TryGetValue(f.path, out previous) || !Same(previous.sha256, f.sha256);
@@ -84,7 +73,7 @@ namespace SolreRen
                     // Paths in the old index or the old receipt that the new index drops are
                     // removed, apart from excluded paths; Distinct merges the two lists
                     // case-insensitively.
-                    removedPaths = oldFiles.Keys.Concat(owned).Distinct(StringComparer.OrdinalIgnoreCase).Where(p => !newFiles.ContainsKey(p) && !PatchExcludedPath(p)).ToList();
+                    List<string> removedPaths = oldFiles.Keys.Concat(owned).Distinct(StringComparer.OrdinalIgnoreCase).Where(p => !newFiles.ContainsKey(p) && !PatchExcludedPath(p)).ToList();
                     // The changed set must agree with the full package's entry count and unpacked
                     // size, or the patch does not describe this version pair.
                     if (patchRelevant.Count != patch.package.entries || patchRelevant.Sum(f => f.bytes) != patch.package.unpackedBytes)
@@ -100,7 +89,7 @@ namespace SolreRen
                             if (File.Exists(IOPath(occupiedPath)) || Directory.Exists(IOPath(occupiedPath))) throw new IOException("新文件位置已有其他文件，请先移走：" + file.path);
                         }
                     }
-                    launch = newFiles[release.launch];
+                    ComponentFile launch = newFiles[release.launch];
                     if (!Same(launch.sha256, release.launchSha256)) throw new IOException("补丁主程序校验信息不一致。");
                     // When the launcher is unchanged it stays in place, so only its length is
                     // checked here.
@@ -109,7 +98,7 @@ namespace SolreRen
                         var current = SafeChild(target, release.launch);
                         if (!File.Exists(IOPath(current)) || new FileInfo(IOPath(current)).Length != launch.bytes) throw new IOException("主程序缺失或损坏，请先修复安装。");
                     }
-                    useDelta = patch.delta != null;
+                    bool useDelta = patch.delta != null;
                     if (useDelta)
                     {
                         report(new ProgressInfo(4, "正在核对本地文件", "核对主程序，准备下载更小的差量补丁"));
@@ -128,15 +117,15 @@ namespace SolreRen
                     // throw instead of wrapping.
                     long workingBytes = checked(download.bytes + patch.package.unpackedBytes + (useDelta ? download.unpackedBytes : 0) + 64L * 1024L * 1024L);
                     EnsureSpace(target, workingBytes);
-                    progress = new ProgressInfo(5, "正在下载更新", useDelta ? "仅下载文件差异；模型与运行环境保持原位" : patch.delta != null ? "原程序文件不匹配，改用程序修复补丁；不重复下载模型" : "只下载和替换 " + patchRelevant.Count + " 个变化文件");
+                    ProgressInfo progress = new ProgressInfo(5, "正在下载更新", useDelta ? "仅下载文件差异；模型与运行环境保持原位" : patch.delta != null ? "原程序文件不匹配，改用程序修复补丁；不重复下载模型" : "只下载和替换 " + patchRelevant.Count + " 个变化文件");
                     progress.downloadBytes = download.bytes;
                     progress.requiredSpaceBytes = workingBytes;
                     report(progress);
-                    archive = SafeChild(cache, download.name);
+                    string archive = SafeChild(cache, download.name);
                     await Download(download, archive, read => report(new ProgressInfo(5 + 60 * read / download.bytes, "正在下载更新", "已下载 " + Size(read) + "，共 " + Size(download.bytes))), token).ConfigureAwait(false);
-                    patchDir = PatchDirectory(target);
+                    string patchDir = PatchDirectory(target);
                     OwnedDirectory(patchDir, target);
-                    stage = SafeChild(patchDir, "stage"); backup = SafeChild(patchDir, "backup");
+                    string stage = SafeChild(patchDir, "stage"), backup = SafeChild(patchDir, "backup");
                     Directory.CreateDirectory(stage); Directory.CreateDirectory(backup);
                     var journal = new PatchJournal { product = "FenbeNex", target = target, state = "prepared", operations = new List<PatchOperation>() };
                     bool committed = false;
