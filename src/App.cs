@@ -109,7 +109,7 @@ namespace SolreRen
 
         void Initialize(string[] args)
         {
-            using (System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly()
+            using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("Window.xaml")) window = (Window)System.Windows.Markup.XamlReader.Load(stream);
             // Window height is capped to the work area less 24 px, never below 300; the minimum is
             // 650 unless that would exceed the cap.
@@ -117,7 +117,7 @@ namespace SolreRen
             window.MinHeight = Math.Min(650, window.MaxHeight);
             window.Height = Math.Min(window.Height, window.MaxHeight);
             MainWindow = window;
-            using (System.IO.Stream icon = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("fenbenex.ico"))
+            using (Stream icon = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("fenbenex.ico"))
                 if (icon != null)
                     window.Icon = BitmapFrame.Create(icon, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
             Find<TextBox>("LocationBox").Text = Option(args, "--install-directory") ?? Engine.DefaultDirectory();
@@ -181,10 +181,10 @@ namespace SolreRen
                     window.UpdateLayout();
                     // Short delay lets layout and rendering settle before the window is captured.
                     await System.Threading.Tasks.Task.Delay(200);
-                    System.Windows.Media.Imaging.RenderTargetBitmap bitmap = new RenderTargetBitmap(
+                    RenderTargetBitmap bitmap = new RenderTargetBitmap(
                         (int)window.ActualWidth, (int)window.ActualHeight, 96, 96, PixelFormats.Pbgra32);
                     bitmap.Render(window);
-                    System.Windows.Media.Imaging.PngBitmapEncoder encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                    PngBitmapEncoder encoder = new PngBitmapEncoder();
                     encoder.Frames.Add(BitmapFrame.Create(bitmap));
                     using (FileStream file = File.Create(snapshot)) encoder.Save(file);
                     window.Close();
